@@ -2,6 +2,7 @@ using Xunit;
 
 namespace Backend.Tests
 {
+    [Collection("Backend")]
     public class ProgramTests
     {
         [Fact]

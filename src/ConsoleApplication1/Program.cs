@@ -51,6 +51,7 @@ namespace ConsoleApplication1
                 };
                 socket.OnMessage = message =>                                                       //绑定收到信息事件
                 {
+                    TimeNow = DateTime.Now.ToString();
 
                     string sendMsg = "";
                     Console.WriteLine("=============================================clientMsg");
@@ -163,6 +164,16 @@ namespace ConsoleApplication1
                                         {
                                             sendToMsg = msg + "【Form:me】接收人未读," + TimeNow;
                                         }
+
+                                        List<Helper.Parameters> MsgLogParameters = new List<Helper.Parameters>();         //写入聊天日志
+                                        MsgLogParameters.Add(new Helper.Parameters("content", msg, "write"));
+                                        MsgLogParameters.Add(new Helper.Parameters("posterId", usersId, "write"));
+                                        MsgLogParameters.Add(new Helper.Parameters("receiveId", receiveId, "write"));
+                                        MsgLogParameters.Add(new Helper.Parameters("mtype", mtype, "write"));
+                                        MsgLogParameters.Add(new Helper.Parameters("Received", ReadStatus, "write"));
+                                        MsgLogParameters.Add(new Helper.Parameters("CreateTime", TimeNow, "write"));
+                                        MsgLogParameters.Add(new Helper.Parameters("CreateIPaddress", clientIpAddress, "write"));
+                                        new Class.ORM_MsgLog().Operate("insert", "", "", MsgLogParameters);
                                     }
                                     else
                                     {
@@ -185,6 +196,7 @@ namespace ConsoleApplication1
                 };
                 socket.OnBinary = file =>                                                                       //发送文件
                 {
+                    TimeNow = DateTime.Now.ToString();
                     if (userStatus == "1")
                     {
                         string filetype = OriginFilename.Split('.')[OriginFilename.Split('.').Length - 1];             //获取文件名后缀
@@ -210,6 +222,8 @@ namespace ConsoleApplication1
                                 FileStream filee = System.IO.File.Open(savePath, System.IO.FileMode.Open);
                                 byte[] b = new byte[filee.Length];     //bateArray是一个byte[]数组变量，用于存放：将文件变为字节流存放在数组中
                                 filee.Read(b, 0, b.Length);            //使用流传输的方式将创建的文件写入数组 ，0代表从文件的开头开始写入数据，b.Length 代表将整个长度的文件写入数组
+                                filee.Close();
+                                sand(b, usersDic[receiveId]);
                             }
                         }
                     }
@@ -332,6 +346,13 @@ namespace ConsoleApplication1
                 linkSocket.Value.Send(msg);
             }
         }
+        private static void sand(byte[] file, Dictionary<string, IWebSocketConnection> receiveSocketDic)
+        {
+            foreach (KeyValuePair<string, IWebSocketConnection> linkSocket in receiveSocketDic)
+            {
+                linkSocket.Value.Send(file);
+            }
+        }
         private static void sand(string msg, IWebSocketConnection clientSocket)
         {
 
@@ -341,11 +362,12 @@ namespace ConsoleApplication1
         private static String getUserStatus(String userId)
         {
             string userStatus = "";
-
-
-            if (userId == "6543210" || userId == "0123456")
+            List<Helper.Parameters> Parameters = new List<Helper.Parameters>();
+            Parameters.Add(new Helper.Parameters("uid", userId, "where"));
+            List<Class.Class_UserInfo> userInfo = new Class.ORM_UserInfo().Select("", "", Parameters, 0, 0);
+            if (userInfo.Count > 0)
             {
-                userStatus = "1";
+                userStatus = userInfo[0].status;
             }
             return userStatus;
         }

@@ -70,6 +70,7 @@ namespace Backend.Tests
         {
             if (!process.HasExited)
                 process.Kill();
+            process.WaitForExit();
             process.Dispose();
         }
     }
@@ -155,6 +156,15 @@ namespace Backend.Tests
 
         public void Dispose()
         {
+            try
+            {
+                if (socket.State == WebSocketState.Open)
+                    Close();
+            }
+            catch (Exception)
+            {
+                // the program has ended
+            }
             socket.Dispose();
         }
     }

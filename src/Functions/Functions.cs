@@ -11,6 +11,11 @@ namespace Functions
     {
         private const string X36 = "0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZ";
         private const string X62 = "0123456789abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZ";
+        //注册代码页编码(GB2312等)
+        static Functions()
+        {
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+        }
         public void log(string content)
         {
             string isLog = "on";
@@ -94,7 +99,7 @@ namespace Functions
             string pass = MD5Encrypt32(MD5Encrypt32(password));
             return pass;
         }
-        //小数点补足2位
+        //小数点补足figure位
         public static string supplyDecimal(string numberString, int figure)
         {
             numberString = Convert.ToDouble(numberString).ToString("f" + figure);
@@ -118,7 +123,7 @@ namespace Functions
                 {
                     spttmp += "0";
                 }
-                spttmp = spttmp.Substring(0, 2);
+                spttmp = spttmp.Substring(0, figure);
                 numberString = bwkk + "." + spttmp;
             }
             return numberString;

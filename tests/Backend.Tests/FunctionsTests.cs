@@ -41,6 +41,8 @@ namespace Backend.Tests
             functions.BasePath = Directory.CreateTempSubdirectory("functions").FullName;
             Assert.True(functions.CreateDir("/upload/files/6543210/"));
             Assert.True(Directory.Exists(Path.Combine(functions.BasePath, "upload", "files", "6543210")));
+            functions.log("written");
+            Assert.Contains("written", File.ReadAllText(Path.Combine(functions.BasePath, "log", "log.txt")));
         }
     }
 }

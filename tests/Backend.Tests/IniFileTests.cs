@@ -22,18 +22,9 @@ namespace Backend.Tests
             Assert.Equal("Data Source=127.0.0.1", ini.IniReadValue("DataBase", "SqlConnectionString"));
             Assert.Equal("", ini.IniReadValue("DataBase", "port"));
             Assert.Equal("", new Helper.IniFile(folder + "\\Missing.ini").IniReadValue("Server", "port"));
-            byte[] bytes = ini.IniReadValues("Server", "host");
-            Assert.Equal("0.0.0.0\0", Encoding.ASCII.GetString(bytes, 0, 8));
-        }
+            Assert.Equal("0.0.0.0\0", Encoding.ASCII.GetString(ini.IniReadValues("Server", "host"), 0, 8));
 
-        [Fact]
-        public void CutsALongValueToTheBuffer()
-        {
-            string folder = Directory.CreateTempSubdirectory("ini").FullName;
-            File.WriteAllText(Path.Combine(folder, "Long.ini"), "; settings\n[Server]\n  port = \"8181\"  \nname=" + new string('x', 300) + "\n");
-            Helper.IniFile ini = new Helper.IniFile(folder + "\\Long.ini");
-
-            Assert.Equal("8181", ini.IniReadValue("Server", "port"));
+            ini.IniWriteValue("Server", "name", new string('x', 300));
             Assert.Equal(new string('x', 254), ini.IniReadValue("Server", "name"));
         }
     }

@@ -96,6 +96,9 @@ namespace Fleck
                 FleckLog.Write(LogLevel.Debug, "Client connected from " + connection.ClientIpAddress + ":" + connection.ClientPort);
                 connection.OnOpen();
                 await connection.Receive();
+                opened = false;
+                connection.OnClose();
+                connection.AnswerClose();
             }
             catch (Exception e)
             {
@@ -178,7 +181,13 @@ namespace Fleck
             return Task.CompletedTask;
         }
 
-        // Hands each whole message on until the client closes.
+        internal void AnswerClose()
+        {
+            lock (sendLock)
+                Socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None).GetAwaiter().GetResult();
+        }
+
+        // Hands each whole message on until the client closes (Serve answers the close once OnClose has run).
         internal async Task Receive()
         {
             byte[] buffer = new byte[65536];
@@ -187,11 +196,7 @@ namespace Fleck
             {
                 WebSocketReceiveResult result = await Socket.ReceiveAsync(buffer, CancellationToken.None);
                 if (result.MessageType == WebSocketMessageType.Close)
-                {
-                    lock (sendLock)
-                        Socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None).GetAwaiter().GetResult();
                     return;
-                }
                 message.Write(buffer, 0, result.Count);
                 if (!result.EndOfMessage)
                     continue;

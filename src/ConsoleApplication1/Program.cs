@@ -13,24 +13,12 @@ namespace ConsoleApplication1
         public static Dictionary<string, IWebSocketConnection> socketDic;
         public static Dictionary<string, Dictionary<string, IWebSocketConnection>> usersDic;
         public static Functions.Functions Functions;
+        public static object dicLock = new object();                                                  //用户字典与客户端集合的锁
         static void Main(string[] args)
         {
             Functions = new Functions.Functions();
             Helper.IniFile ini = new Helper.IniFile(System.Environment.CurrentDirectory + "\\Config.ini");
             String WSPort = ini.IniReadValue("Server", "port");
-            string userStatus = "";
-            string clientKey = "";
-
-            //聊天日志数据
-            string OriginFilename = "";
-            string MsgType = "";
-            string usersId = "";
-            string receiveId = "";
-            string msg = "";
-            string addtime = "";
-            string mtype = "";
-
-            string TimeNow=DateTime.Now.ToString();
             socketDic = new Dictionary<string, IWebSocketConnection>();                               //定义单链接字典
             usersDic = new Dictionary<string, Dictionary<string, IWebSocketConnection>>();            //定义多链接字典
             FleckLog.Level = LogLevel.Debug;                                                          //设置链接信息级别
@@ -38,16 +26,35 @@ namespace ConsoleApplication1
             var server = new WebSocketServer("ws://0.0.0.0:" + WSPort);                               //定义链接的实现类
             server.Start(socket =>
             {
+                string userStatus = "";
+                string clientKey = "";
+
+                //聊天日志数据
+                string OriginFilename = "";
+                string MsgType = "";
+                string usersId = "";
+                string receiveId = "";
+                string msg = "";
+                string addtime = "";
+                string mtype = "";
+
+                string TimeNow=DateTime.Now.ToString();
                 socket.OnOpen = () =>                                                               //绑定上线事件
                 {
                     Console.WriteLine("Open!");                                                       //显示上线信息
-                    allSockets.Add(socket);                                                           //将客户端添加至客户端集合
+                    lock (dicLock)
+                    {
+                        allSockets.Add(socket);                                                           //将客户端添加至客户端集合
+                    }
                 };
                 socket.OnClose = () =>                                                              //绑定下线事件
                 {
                     Console.WriteLine("Close!");                                                      //显示下线信息
-                    usersDic = removeSocketDic(socket.ConnectionInfo.Id.ToString(), usersDic);        //将切断的链接在客户字典中清除
-                    allSockets.Remove(socket);                                                        //将客户端清除
+                    lock (dicLock)
+                    {
+                        usersDic = removeSocketDic(socket.ConnectionInfo.Id.ToString(), usersDic);        //将切断的链接在客户字典中清除
+                        allSockets.Remove(socket);                                                        //将客户端清除
+                    }
                 };
                 socket.OnMessage = message =>                                                       //绑定收到信息事件
                 {
@@ -125,20 +132,23 @@ namespace ConsoleApplication1
                         {
 
                             case "Register":                                                                    //注册(无需发送信息)
-                                socketDic = new Dictionary<string, IWebSocketConnection>();                       //定义socket的集合字典
-                                socketDic.Add(clientKey, socket);                                               //添加socket到socketDic中
-                                if (!usersDic.ContainsKey(usersId))                             //如果usersId不存在
+                                lock (dicLock)
                                 {
-                                    usersDic.Add(usersId, socketDic);                           //添加该记录
-                                }
-                                else
-                                {
-                                    Dictionary<string, IWebSocketConnection> UserDic = new Dictionary<string, IWebSocketConnection>(usersDic[usersId]);
-                                    if (!UserDic.ContainsKey(clientKey))
+                                    socketDic = new Dictionary<string, IWebSocketConnection>();                       //定义socket的集合字典
+                                    socketDic.Add(clientKey, socket);                                               //添加socket到socketDic中
+                                    if (!usersDic.ContainsKey(usersId))                             //如果usersId不存在
                                     {
-                                        UserDic.Add(clientKey, socket);
+                                        usersDic.Add(usersId, socketDic);                           //添加该记录
                                     }
-                                    usersDic[usersId] = UserDic;
+                                    else
+                                    {
+                                        Dictionary<string, IWebSocketConnection> UserDic = new Dictionary<string, IWebSocketConnection>(usersDic[usersId]);
+                                        if (!UserDic.ContainsKey(clientKey))
+                                        {
+                                            UserDic.Add(clientKey, socket);
+                                        }
+                                        usersDic[usersId] = UserDic;
+                                    }
                                 }
                                 break;
 
@@ -152,17 +162,20 @@ namespace ConsoleApplication1
                                     if (ReceiveStatus != "")
                                     {
                                         string ReadStatus = "0";
-                                        if (usersDic.ContainsKey(receiveId))                            //如果收信信息存在
+                                        lock (dicLock)
                                         {
-                                            ReadStatus = "1";
-                                            sendMsg = msg + "【Form:" + usersId + "】," + TimeNow;
-                                            sand(sendMsg, usersDic[receiveId]);
+                                            if (usersDic.ContainsKey(receiveId))                            //如果收信信息存在
+                                            {
+                                                ReadStatus = "1";
+                                                sendMsg = msg + "【Form:" + usersId + "】," + TimeNow;
+                                                sand(sendMsg, usersDic[receiveId]);
 
-                                            sendToMsg = msg + "【Form:me】接收人已读," + TimeNow;
-                                        }
-                                        else
-                                        {
-                                            sendToMsg = msg + "【Form:me】接收人未读," + TimeNow;
+                                                sendToMsg = msg + "【Form:me】接收人已读," + TimeNow;
+                                            }
+                                            else
+                                            {
+                                                sendToMsg = msg + "【Form:me】接收人未读," + TimeNow;
+                                            }
                                         }
 
                                         List<Helper.Parameters> MsgLogParameters = new List<Helper.Parameters>();         //写入聊天日志
@@ -180,9 +193,12 @@ namespace ConsoleApplication1
                                         sendToMsg = msg + "【接收人信息不存在】1," + TimeNow;
                                     }
 
-                                    if (usersDic.ContainsKey(usersId))                                    //发送反馈给自己的客户端
+                                    lock (dicLock)
                                     {
-                                        sand(sendToMsg, usersDic[usersId]);
+                                        if (usersDic.ContainsKey(usersId))                                    //发送反馈给自己的客户端
+                                        {
+                                            sand(sendToMsg, usersDic[usersId]);
+                                        }
                                     }
 
                                 }
@@ -212,18 +228,21 @@ namespace ConsoleApplication1
                         file1.Close();                                                                                   //关闭流
 
                         Console.WriteLine("发送人:" + usersId);
-                        if (usersDic.ContainsKey(usersId))
+                        lock (dicLock)
                         {
-                            string Msg = "文件发送完毕," + TimeNow;
-                            sand(Msg, usersDic[usersId]);
-
-                            if (usersDic.ContainsKey(receiveId))
+                            if (usersDic.ContainsKey(usersId))
                             {
-                                FileStream filee = System.IO.File.Open(savePath, System.IO.FileMode.Open);
-                                byte[] b = new byte[filee.Length];     //bateArray是一个byte[]数组变量，用于存放：将文件变为字节流存放在数组中
-                                filee.Read(b, 0, b.Length);            //使用流传输的方式将创建的文件写入数组 ，0代表从文件的开头开始写入数据，b.Length 代表将整个长度的文件写入数组
-                                filee.Close();
-                                sand(b, usersDic[receiveId]);
+                                string Msg = "文件发送完毕," + TimeNow;
+                                sand(Msg, usersDic[usersId]);
+
+                                if (usersDic.ContainsKey(receiveId))
+                                {
+                                    FileStream filee = System.IO.File.Open(savePath, System.IO.FileMode.Open);
+                                    byte[] b = new byte[filee.Length];     //bateArray是一个byte[]数组变量，用于存放：将文件变为字节流存放在数组中
+                                    filee.Read(b, 0, b.Length);            //使用流传输的方式将创建的文件写入数组 ，0代表从文件的开头开始写入数据，b.Length 代表将整个长度的文件写入数组
+                                    filee.Close();
+                                    sand(b, usersDic[receiveId]);
+                                }
                             }
                         }
                     }
@@ -232,7 +251,7 @@ namespace ConsoleApplication1
             string cmdInput = Console.ReadLine();
             int userNum = 0;
             int linkNum = 0;
-            while (cmdInput != "exit")
+            while (cmdInput != null && cmdInput != "exit")
             {
 
                 string[] strAll = cmdInput.Split(' ');
@@ -262,14 +281,17 @@ namespace ConsoleApplication1
 
                         userNum = 0;
                         linkNum = 0;
-                        foreach (KeyValuePair<string, Dictionary<string, IWebSocketConnection>> usersdic in usersDic)
+                        lock (dicLock)
                         {
-                            Console.WriteLine("用户Id:" + usersdic.Key);
-                            userNum++;
-                            foreach (KeyValuePair<string, IWebSocketConnection> Sockedic in usersdic.Value)
+                            foreach (KeyValuePair<string, Dictionary<string, IWebSocketConnection>> usersdic in usersDic)
                             {
-                                linkNum++;
-                                Console.WriteLine("链接Id:" + Sockedic.Key + ",客户端Id:" + Sockedic.Value.ConnectionInfo.ClientIpAddress + ",端口:" + Sockedic.Value.ConnectionInfo.ClientPort);
+                                Console.WriteLine("用户Id:" + usersdic.Key);
+                                userNum++;
+                                foreach (KeyValuePair<string, IWebSocketConnection> Sockedic in usersdic.Value)
+                                {
+                                    linkNum++;
+                                    Console.WriteLine("链接Id:" + Sockedic.Key + ",客户端Id:" + Sockedic.Value.ConnectionInfo.ClientIpAddress + ",端口:" + Sockedic.Value.ConnectionInfo.ClientPort);
+                                }
                             }
                         }
                         Console.WriteLine("在线用户:" + userNum + ",在线客户端:" + linkNum);
@@ -278,9 +300,12 @@ namespace ConsoleApplication1
 
                     case "sendall":
 
-                        foreach (var socketitem in allSockets.ToList())   //外迭代父
+                        lock (dicLock)
                         {
-                            socketitem.Send(assistOrder);
+                            foreach (var socketitem in allSockets.ToList())   //外迭代父
+                            {
+                                socketitem.Send(assistOrder);
+                            }
                         }
 
                         break;
@@ -288,21 +313,24 @@ namespace ConsoleApplication1
 
                         if (assistOrder.Split(' ').Length > 1)
                         {
-                            receiveId = assistOrder.Split(' ')[0];
+                            string receiveId = assistOrder.Split(' ')[0];
                             string sendMessage = "";
                             int j = 1;
                             while (j < assistOrder.Split(' ').Length)
                             {
-                                sendMessage += sendMessage == " " ? assistOrder.Split(' ')[j] : " " + assistOrder.Split(' ')[j];
+                                sendMessage += sendMessage == "" ? assistOrder.Split(' ')[j] : " " + assistOrder.Split(' ')[j];
                                 j++;
                             }
-                            Console.WriteLine("接收端:" + usersDic.ContainsKey(receiveId));
-                            if (usersDic.ContainsKey(receiveId))
+                            lock (dicLock)
                             {
-                                foreach (var socketitem in usersDic[receiveId])   //外迭代父
+                                Console.WriteLine("接收端:" + usersDic.ContainsKey(receiveId));
+                                if (usersDic.ContainsKey(receiveId))
                                 {
+                                    foreach (var socketitem in usersDic[receiveId])   //外迭代父
+                                    {
 
-                                    socketitem.Value.Send(sendMessage + "【Form:server】");
+                                        socketitem.Value.Send(sendMessage + "【Form:server】");
+                                    }
                                 }
                             }
                         }

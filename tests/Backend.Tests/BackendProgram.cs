@@ -66,6 +66,14 @@ namespace Backend.Tests
             return process.WaitForExit(10000);
         }
 
+        // Ends the console's input; the program's exit code.
+        public int CloseConsole()
+        {
+            process.StandardInput.Close();
+            Assert.True(process.WaitForExit(10000), "the program did not end when its input did");
+            return process.ExitCode;
+        }
+
         public void Dispose()
         {
             if (!process.HasExited)

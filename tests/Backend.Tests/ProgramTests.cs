@@ -22,10 +22,18 @@ namespace Backend.Tests
                 Assert.True(program.Exit(), "the program did not end on exit");
             }
         }
+
+        [Fact]
+        public void EndsWithoutAnErrorWhenItsConsoleInputEnds()
+        {
+            using (BackendProgram program = new BackendProgram())
+            {
+                Assert.Equal(0, program.CloseConsole());
+            }
+        }
     }
 
     // The jobs of one running program, through ClientWebSocket clients and its console; users from the sample data.
-    // The program's handlers share their state across connections, so the clients take turns.
     [Collection("Backend")]
     public class ChatTests : IClassFixture<BackendProgram>
     {
@@ -111,6 +119,12 @@ namespace Backend.Tests
             {
                 DateTime sent = DateTime.Now;
                 sender.Send("{\"MsgType\":\"sendFile\",\"usersId\":\"" + Sender + "\",\"receiveId\":\"" + Receiver + "\",\"filename\":\"photo.a.png\"}");
+                // Another connection's message and a console send come between the sendFile and its file.
+                receiver.Send("{\"MsgType\":\"sendMsg\",\"usersId\":\"" + Receiver + "\",\"receiveId\":\"" + Sender + "\",\"msg\":\"wait\"}");
+                Assert.Equal("wait【Form:" + Receiver + "】", Answered(sender.NextText(), sent));
+                Assert.Equal("wait【Form:me】接收人已读", Answered(receiver.NextText(), sent));
+                program.Type("send " + Sender + " meanwhile");
+                Assert.Equal("meanwhile【Form:server】", sender.NextText());
                 sender.Send(file);
 
                 Assert.Equal("文件发送完毕", Answered(sender.NextText(), sent));
@@ -129,7 +143,7 @@ namespace Backend.Tests
             {
 
                 program.Type("send " + Receiver + " hello there");
-                Assert.EndsWith("hello there【Form:server】", receiver.NextText());
+                Assert.Equal("hello there【Form:server】", receiver.NextText());
                 Assert.True(sender.NothingMore());
                 program.Type("sendall to everyone");
                 Assert.Equal("to everyone", receiver.NextText());

@@ -256,7 +256,7 @@ namespace Helper
                             }
                         }
                         sql = sql + " " + OtherWhereSql + " ";
-                        sql = sql + ") as A WHERE RowNumber > " + ((page - 1) * pagesize).ToString();
+                        sql = sql + ") as A WHERE RowNumber > " + ((page - 1) * pagesize).ToString() + " ORDER BY RowNumber";
                     }
                     break;
                 default:
@@ -299,39 +299,48 @@ namespace Helper
                 case "update":
                     sql = "update " + tablename + " set ";
                     i = 0;
-                    foreach (Parameters para in parameters)
+                    if (parameters != null)
                     {
-                        if (para.PType == "write")
+                        foreach (Parameters para in parameters)
                         {
-                            if (i > 0)
+                            if (para.PType == "write")
                             {
-                                sql = sql + "," + para.PKey + "=@" + para.PKey;
+                                if (i > 0)
+                                {
+                                    sql = sql + "," + para.PKey + "=@" + para.PKey;
+                                }
+                                else
+                                {
+                                    sql = sql + "" + para.PKey + "=@" + para.PKey;
+                                }
+                                i++;
                             }
-                            else
-                            {
-                                sql = sql + "" + para.PKey + "=@" + para.PKey;
-                            }
-                            i++;
                         }
                     }
                     if (otherselectsql != "*") sql = sql + otherselectsql;
                     sql = sql + " where 1=1 ";
-                    foreach (Parameters para in parameters)
+                    if (parameters != null)
                     {
-                        if (para.PType == "where")
+                        foreach (Parameters para in parameters)
                         {
-                            sql = sql + " and " + para.PKey + "=@" + para.PKey;
+                            if (para.PType == "where")
+                            {
+                                sql = sql + " and " + para.PKey + "=@" + para.PKey;
+                            }
                         }
                     }
                     sql = sql + " " + OtherWhereSql;
                     break;
                 case "delete":
                     sql = "delete from " + tablename + " where 1=1 ";
-                    foreach (Parameters para in parameters)
+                    if (parameters != null)
                     {
-                        if (para.PType == "where")
+                        foreach (Parameters para in parameters)
                         {
-                            sql = sql + " and " + para.PKey + "=@" + para.PKey;
+                            if (para.PType == "where")
+                            {
+                                sql = sql + " and " + para.PKey + "=@" + para.PKey;
+                            }
                         }
                     }
                     sql = sql + " " + OtherWhereSql;
@@ -366,7 +375,7 @@ namespace Helper
                             }
                         }
                         sql = sql + " " + OtherWhereSql + " ";
-                        sql = sql + ") as A WHERE RowNumber > " + ((page - 1) * pagesize).ToString();
+                        sql = sql + ") as A WHERE RowNumber > " + ((page - 1) * pagesize).ToString() + " ORDER BY RowNumber";
                     }
                     break;
                 default:
@@ -400,7 +409,7 @@ namespace Helper
                         {
                             foreach (Parameters para in parameters)
                             {
-                                myCommand.Parameters.AddWithValue("@" + para.PKey, para.PValue);
+                                myCommand.Parameters.AddWithValue("@" + para.PKey, (object)para.PValue ?? DBNull.Value);
                             }
                         }
                         iRtn = myCommand.ExecuteNonQuery();
@@ -448,9 +457,12 @@ namespace Helper
 
                                 myCommand.CommandText = sql;
                                 myCommand.Parameters.Clear();
-                                foreach (Parameters para in transactionParameter.Parameters)
+                                if (transactionParameter.Parameters != null)
                                 {
-                                    myCommand.Parameters.AddWithValue("@" + para.PKey, para.PValue);
+                                    foreach (Parameters para in transactionParameter.Parameters)
+                                    {
+                                        myCommand.Parameters.AddWithValue("@" + para.PKey, (object)para.PValue ?? DBNull.Value);
+                                    }
                                 }
                                 iRtn = iRtn + myCommand.ExecuteNonQuery();
                             }
@@ -458,7 +470,7 @@ namespace Helper
                         }
                         catch
                         {
-                            iRtn = 0;
+                            iRtn = -1;
                             myTransaction.Rollback();
                         }
                     }
@@ -494,7 +506,7 @@ namespace Helper
                         {
                             foreach (Parameters para in parameters)
                             {
-                                myCommand.Parameters.AddWithValue("@" + para.PKey, para.PValue);
+                                myCommand.Parameters.AddWithValue("@" + para.PKey, (object)para.PValue ?? DBNull.Value);
                             }
                         }
                         SqlDataReader myReader = myCommand.ExecuteReader();
@@ -506,6 +518,7 @@ namespace Helper
                 catch (SqlException e)
                 {
                     Console.WriteLine(e.Message);
+                    throw;
                 }
             }
             return myResult;

@@ -276,11 +276,13 @@ namespace SqlServer
                 {
                     string name = Encoding.Unicode.GetString(message, p + 1, message[p] * 2);
                     p += 1 + message[p] * 2 + 1;
+                    if ((message[p - 1] & 0x02) != 0)   // fDefaultValue: the parameter came with no value
+                        throw new ArgumentException("The parameterized query expects the parameter '" + name + "', which was not supplied.");
                     values.Add(new SqliteParameter(name, (object)ReadValue(message, ref p) ?? DBNull.Value));
                 }
                 Execute((string)values[0].Value, values.Skip(2).ToList(), true);
             }
-            catch (NotSupportedException e)
+            catch (Exception e) when (e is NotSupportedException || e is ArgumentException)
             {
                 WriteError(e.Message);
                 WriteDone(DoneProc, DoneError, 0, 0);

@@ -62,6 +62,9 @@ namespace Backend.Tests
             Assert.Equal("changed", msgLog.Select("", "", new List<Parameters> { new Parameters("Id", id, "where") }, 0, 0).Single().content);
             Assert.Equal(2, msgLog.Operate("delete", "", " and posterId='B'", new List<Parameters>()));
             Assert.Equal(new[] { "changed", "m2", "m4" }, msgLog.Select("", "", null, 0, 0).Select(m => m.content));
+
+            Assert.Equal(1, msgLog.Operate("insert", "", "", new List<Parameters> { new Parameters("content", "no poster", "write"), new Parameters("posterId", null, "write") }));
+            Assert.Equal("no poster", msgLog.Select(" and posterId is null", "", null, 0, 0).Single().content);
         }
 
         [Fact]
@@ -84,7 +87,7 @@ namespace Backend.Tests
                 new TransactionParameters("insert", "MsgLog", "", "", new List<Parameters> { new Parameters("nosuchcolumn", "x", "write") })
             };
 
-            Assert.Equal(0, helper.ExecuteQueryWithTransaction());
+            Assert.Equal(-1, helper.ExecuteQueryWithTransaction());
             Assert.Empty(new ORM_MsgLog().Select(" and content='rolled back'", "", null, 0, 0));
         }
 
@@ -102,9 +105,7 @@ namespace Backend.Tests
             Assert.Equal(-1, failed);
             Assert.Contains("no such table: NoSuchTable", printed);
 
-            DataTable empty = null;
-            printed = Printed(() => empty = new SQLHelper { sqlType = "select", tablename = "NoSuchTable" }.GetDataToDataTable());
-            Assert.Equal(0, empty.Rows.Count);
+            printed = Printed(() => Assert.Throws<SqlException>(() => new SQLHelper { sqlType = "select", tablename = "NoSuchTable" }.GetDataToDataTable()));
             Assert.Contains("no such table: NoSuchTable", printed);
         }
 

@@ -78,8 +78,8 @@ namespace Functions
         //获得时间戳UNIX
         public static long ConvertDateTimeToInt(DateTime time)
         {
-            DateTime startTime = TimeZone.CurrentTimeZone.ToLocalTime(new System.DateTime(1970, 1, 1, 0, 0, 0, 0));
-            long t = (time.Ticks - startTime.Ticks) / 10000; //除10000调整为13位 
+            DateTime startTime = new System.DateTime(1970, 1, 1, 0, 0, 0, 0, DateTimeKind.Utc);
+            long t = (time.ToUniversalTime().Ticks - startTime.Ticks) / 10000; //除10000调整为13位 
 
             return t;
         }
@@ -87,10 +87,10 @@ namespace Functions
         //时间戳转DateTime
         private DateTime ConvertStringToDateTime(string timeStamp)
         {
-            DateTime dtStart = TimeZone.CurrentTimeZone.ToLocalTime(new System.DateTime(1970, 1, 1));
+            DateTime dtStart = new System.DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
             long lTime = long.Parse(timeStamp + "0000");
             TimeSpan toNow = new TimeSpan(lTime);
-            return dtStart.Add(toNow);
+            return dtStart.Add(toNow).ToLocalTime();
         }
 
         //密码加密
@@ -183,9 +183,9 @@ namespace Functions
         public string DecodeBase64(string code_type, string code)
         {
             string decode = "";
-            byte[] bytes = Convert.FromBase64String(code);
             try
             {
+                byte[] bytes = Convert.FromBase64String(code);
                 decode = Encoding.GetEncoding(code_type).GetString(bytes);
             }
             catch

@@ -37,6 +37,8 @@ namespace Backend.Tests
             Assert.Equal("1天3小时4分钟5秒", functions.DateDiffString(new DateTime(2026, 1, 1), new DateTime(2026, 1, 2, 3, 4, 5)));
             Assert.True(functions.CompareDate("2026-01-05", "2026-01-01", 7));
             Assert.False(functions.CompareDate("2026-01-05", "2026-01-01", 3));
+            DateTime summer = new DateTime(2026, 7, 1, 12, 0, 0);
+            Assert.Equal(new DateTimeOffset(summer).ToUnixTimeMilliseconds(), Functions.Functions.ConvertDateTimeToInt(summer));
 
             functions.BasePath = Directory.CreateTempSubdirectory("functions").FullName;
             Assert.True(functions.CreateDir("/upload/files/6543210/"));

@@ -124,7 +124,7 @@ namespace ConsoleApplication1
 
                         Console.WriteLine("ErrorCN:" + ErrorCN);
                         sendMsg = ErrorCN + "【Form:server】," + TimeNow;
-                        sand(sendMsg, socket);
+                        send(sendMsg, socket);
                     }
                     else
                     {
@@ -168,7 +168,7 @@ namespace ConsoleApplication1
                                             {
                                                 ReadStatus = "1";
                                                 sendMsg = msg + "【Form:" + usersId + "】," + TimeNow;
-                                                sand(sendMsg, usersDic[receiveId]);
+                                                send(sendMsg, usersDic[receiveId]);
 
                                                 sendToMsg = msg + "【Form:me】接收人已读," + TimeNow;
                                             }
@@ -197,7 +197,7 @@ namespace ConsoleApplication1
                                     {
                                         if (usersDic.ContainsKey(usersId))                                    //发送反馈给自己的客户端
                                         {
-                                            sand(sendToMsg, usersDic[usersId]);
+                                            send(sendToMsg, usersDic[usersId]);
                                         }
                                     }
 
@@ -223,9 +223,9 @@ namespace ConsoleApplication1
                         string filename = Functions.GetTimeStamp() + Functions.GenerateRandomNumber(4, true, false, false) + "." + filetype;
                         string savePath = Program.BasePath + dir + filename;
 
-                        FileStream file1 = new FileStream(savePath, System.IO.FileMode.Create);                          //在指定目录创建一个文件
-                        file1.Write(file, 0, file.Length);                                                               //将文件写入到创建的文件当中
-                        file1.Close();                                                                                   //关闭流
+                        FileStream saveStream = new FileStream(savePath, System.IO.FileMode.Create);                     //在指定目录创建一个文件
+                        saveStream.Write(file, 0, file.Length);                                                          //将文件写入到创建的文件当中
+                        saveStream.Close();                                                                              //关闭流
 
                         Console.WriteLine("发送人:" + usersId);
                         lock (dicLock)
@@ -233,15 +233,15 @@ namespace ConsoleApplication1
                             if (usersDic.ContainsKey(usersId))
                             {
                                 string Msg = "文件发送完毕," + TimeNow;
-                                sand(Msg, usersDic[usersId]);
+                                send(Msg, usersDic[usersId]);
 
                                 if (usersDic.ContainsKey(receiveId))
                                 {
-                                    FileStream filee = System.IO.File.Open(savePath, System.IO.FileMode.Open);
-                                    byte[] b = new byte[filee.Length];     //bateArray是一个byte[]数组变量，用于存放：将文件变为字节流存放在数组中
-                                    filee.Read(b, 0, b.Length);            //使用流传输的方式将创建的文件写入数组 ，0代表从文件的开头开始写入数据，b.Length 代表将整个长度的文件写入数组
-                                    filee.Close();
-                                    sand(b, usersDic[receiveId]);
+                                    FileStream readStream = System.IO.File.Open(savePath, System.IO.FileMode.Open);
+                                    byte[] byteArray = new byte[readStream.Length];      //byteArray是一个byte[]数组变量，用于存放：将文件变为字节流存放在数组中
+                                    readStream.Read(byteArray, 0, byteArray.Length);    //使用流传输的方式将创建的文件写入数组 ，0代表从文件的开头开始写入数据，byteArray.Length 代表将整个长度的文件写入数组
+                                    readStream.Close();
+                                    send(byteArray, usersDic[receiveId]);
                                 }
                             }
                         }
@@ -287,10 +287,10 @@ namespace ConsoleApplication1
                             {
                                 Console.WriteLine("用户Id:" + usersdic.Key);
                                 userNum++;
-                                foreach (KeyValuePair<string, IWebSocketConnection> Sockedic in usersdic.Value)
+                                foreach (KeyValuePair<string, IWebSocketConnection> socketdic in usersdic.Value)
                                 {
                                     linkNum++;
-                                    Console.WriteLine("链接Id:" + Sockedic.Key + ",客户端Id:" + Sockedic.Value.ConnectionInfo.ClientIpAddress + ",端口:" + Sockedic.Value.ConnectionInfo.ClientPort);
+                                    Console.WriteLine("链接Id:" + socketdic.Key + ",客户端Id:" + socketdic.Value.ConnectionInfo.ClientIpAddress + ",端口:" + socketdic.Value.ConnectionInfo.ClientPort);
                                 }
                             }
                         }
@@ -367,21 +367,21 @@ namespace ConsoleApplication1
             return removeDic;
         }
 
-        private static void sand(string msg, Dictionary<string, IWebSocketConnection> receiveSocketDic)
+        private static void send(string msg, Dictionary<string, IWebSocketConnection> receiveSocketDic)
         {
             foreach (KeyValuePair<string, IWebSocketConnection> linkSocket in receiveSocketDic)
             {
                 linkSocket.Value.Send(msg);
             }
         }
-        private static void sand(byte[] file, Dictionary<string, IWebSocketConnection> receiveSocketDic)
+        private static void send(byte[] file, Dictionary<string, IWebSocketConnection> receiveSocketDic)
         {
             foreach (KeyValuePair<string, IWebSocketConnection> linkSocket in receiveSocketDic)
             {
                 linkSocket.Value.Send(file);
             }
         }
-        private static void sand(string msg, IWebSocketConnection clientSocket)
+        private static void send(string msg, IWebSocketConnection clientSocket)
         {
 
             clientSocket.Send(msg);

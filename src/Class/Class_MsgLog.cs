@@ -83,8 +83,7 @@ namespace Class
                 SQLHelper.otherselectsql = " COUNT(1) as DataCount";
                 SQLHelper.OtherWhereSql = OtherWhereSql;
                 SQLHelper.parameters = Parameters;
-                var dt = new DataTable();
-                dt = SQLHelper.GetDataToDataTable();
+                var dt = SQLHelper.GetDataToDataTable();
                 if (dt.Rows.Count > 0)
                 {
                     DataCount = (int)dt.Rows[0][0];
@@ -97,22 +96,20 @@ namespace Class
                     else
                         pageNumMax = DataCount/PageSize + 1;
 
-                if (Convert.ToInt32(PageNum) > pageNumMax)
+                if (PageNum > pageNumMax)
                     PageNum = pageNumMax;
             }
 
-            var OtherSelectSql = "";
             SQLHelper = new SQLHelper();
             SQLHelper.sqlType = "select";
             SQLHelper.tablename = "MsgLog";
-            SQLHelper.otherselectsql = OtherSelectSql;
+            SQLHelper.otherselectsql = "";
             SQLHelper.OtherWhereSql = OtherWhereSql;
             SQLHelper.orderbysql = OrderSql;
             SQLHelper.page = PageNum;
             SQLHelper.pagesize = PageSize;
             SQLHelper.parameters = Parameters;
-            var dt1 = new DataTable();
-            dt1 = SQLHelper.GetDataToDataTable();
+            var dt1 = SQLHelper.GetDataToDataTable();
             if (dt1.Rows.Count > 0)
             {
                 if (PageNum < 1)
@@ -120,18 +117,15 @@ namespace Class
                 foreach (DataRow r in dt1.Rows)
                 {
                     var mapping = new Class_MsgLog();
-                    {
-                        mapping.dataCount = DataCount;
-                        mapping.id = r["Id"].ToString();
-                        mapping.content = r["content"].ToString();
-                        mapping.posterId = r["posterId"].ToString();
-                        mapping.receiveId = r["receiveId"].ToString();
-                        mapping.mtype = r["mtype"].ToString();
-                        mapping.received = r["Received"].ToString();
-                        mapping.createTime = r["CreateTime"].ToString();
-                        mapping.createIPaddress = r["CreateIPaddress"].ToString();
-                    }
-                    ;
+                    mapping.dataCount = DataCount;
+                    mapping.id = r["Id"].ToString();
+                    mapping.content = r["content"].ToString();
+                    mapping.posterId = r["posterId"].ToString();
+                    mapping.receiveId = r["receiveId"].ToString();
+                    mapping.mtype = r["mtype"].ToString();
+                    mapping.received = r["Received"].ToString();
+                    mapping.createTime = r["CreateTime"].ToString();
+                    mapping.createIPaddress = r["CreateIPaddress"].ToString();
                     list.Add(mapping);
                 }
             }

@@ -63,8 +63,7 @@ namespace Class
                 SQLHelper.otherselectsql = " COUNT(1) as DataCount";
                 SQLHelper.OtherWhereSql = OtherWhereSql;
                 SQLHelper.parameters = Parameters;
-                var dt = new DataTable();
-                dt = SQLHelper.GetDataToDataTable();
+                var dt = SQLHelper.GetDataToDataTable();
                 if (dt.Rows.Count > 0)
                 {
                     DataCount = (int)dt.Rows[0][0];
@@ -77,22 +76,20 @@ namespace Class
                     else
                         pageNumMax = DataCount/PageSize + 1;
 
-                if (Convert.ToInt32(PageNum) > pageNumMax)
+                if (PageNum > pageNumMax)
                     PageNum = pageNumMax;
             }
 
-            var OtherSelectSql = "";
             SQLHelper = new SQLHelper();
             SQLHelper.sqlType = "select";
             SQLHelper.tablename = "UserInfo";
-            SQLHelper.otherselectsql = OtherSelectSql;
+            SQLHelper.otherselectsql = "";
             SQLHelper.OtherWhereSql = OtherWhereSql;
             SQLHelper.orderbysql = OrderSql;
             SQLHelper.page = PageNum;
             SQLHelper.pagesize = PageSize;
             SQLHelper.parameters = Parameters;
-            var dt1 = new DataTable();
-            dt1 = SQLHelper.GetDataToDataTable();
+            var dt1 = SQLHelper.GetDataToDataTable();
             if (dt1.Rows.Count > 0)
             {
                 if (PageNum < 1)
@@ -100,14 +97,11 @@ namespace Class
                 foreach (DataRow r in dt1.Rows)
                 {
                     var mapping = new Class_UserInfo();
-                    {
-                        mapping.dataCount = DataCount;
-                        mapping.id = r["Id"].ToString();
-                        mapping.uid = r["uid"].ToString();
-                        mapping.uname = r["uname"].ToString();
-                        mapping.status = r["Status"].ToString();
-                    }
-                    ;
+                    mapping.dataCount = DataCount;
+                    mapping.id = r["Id"].ToString();
+                    mapping.uid = r["uid"].ToString();
+                    mapping.uname = r["uname"].ToString();
+                    mapping.status = r["Status"].ToString();
                     list.Add(mapping);
                 }
             }

@@ -45,20 +45,20 @@ namespace Functions
         //创建文件夹
         public bool CreateDir(string path)
         {
-            string[] a = path.Split('/');
-            string abc = "";
-            for (int i = 0; i < a.Length; i++)
+            string[] folders = path.Split('/');
+            string dirPath = "";
+            for (int i = 0; i < folders.Length; i++)
             {
-                if (a[i] != "")
+                if (folders[i] != "")
                 {
-                    abc += a[i] + "/";
-                    if (abc.IndexOf("/") > 0)
+                    dirPath += folders[i] + "/";
+                    if (dirPath.IndexOf("/") > 0)
                     {
-                        abc = "/" + abc;
+                        dirPath = "/" + dirPath;
                     }
-                    if (!File.Exists(BasePath + abc))
+                    if (!File.Exists(BasePath + dirPath))
                     {
-                        Directory.CreateDirectory(BasePath + abc);
+                        Directory.CreateDirectory(BasePath + dirPath);
                     }
                 }
             }
@@ -96,8 +96,7 @@ namespace Functions
         //密码加密
         public string EncryptPassword(string password)
         {
-            string pass = MD5Encrypt32(MD5Encrypt32(password));
-            return pass;
+            return MD5Encrypt32(MD5Encrypt32(password));
         }
         //小数点补足figure位
         public static string supplyDecimal(string numberString, int figure)
@@ -117,14 +116,14 @@ namespace Functions
             }
             else
             {
-                string bwkk = numberString.Split('.')[0];
-                string spttmp = numberString.Split('.')[1];
+                string integerPart = numberString.Split('.')[0];
+                string decimalPart = numberString.Split('.')[1];
                 for (int i = 0; i < figure; i++)
                 {
-                    spttmp += "0";
+                    decimalPart += "0";
                 }
-                spttmp = spttmp.Substring(0, figure);
-                numberString = bwkk + "." + spttmp;
+                decimalPart = decimalPart.Substring(0, figure);
+                numberString = integerPart + "." + decimalPart;
             }
             return numberString;
         }
@@ -132,8 +131,7 @@ namespace Functions
         //数据校验器
         public string getDataChecker(string Data, string cKey)
         {
-            string dataChecker = MD5Encrypt32(MD5Encrypt32(Data) + cKey);
-            return dataChecker;
+            return MD5Encrypt32(MD5Encrypt32(Data) + cKey);
         }
 
         //MD5Encryption16/32/64
@@ -146,10 +144,9 @@ namespace Functions
         }
         public string MD5Encrypt32(string password)
         {
-            string mdStr = password;
             string pwd = "";
             MD5 md5 = MD5.Create();//实例化一个md5对像
-            byte[] md5s = md5.ComputeHash(Encoding.UTF8.GetBytes(mdStr));
+            byte[] md5s = md5.ComputeHash(Encoding.UTF8.GetBytes(password));
             for (int i = 0; i < md5s.Length; i++)
             {
                 // 将得到的字节使用大写十六进制格式
@@ -159,9 +156,8 @@ namespace Functions
         }
         public string MD5Encrypt64(string password)
         {
-            string mdStr = password;
             MD5 md5 = MD5.Create();
-            byte[] md5s = md5.ComputeHash(Encoding.UTF8.GetBytes(mdStr));
+            byte[] md5s = md5.ComputeHash(Encoding.UTF8.GetBytes(password));
             return Convert.ToBase64String(md5s);
         }
 
@@ -223,8 +219,7 @@ namespace Functions
                     chinaWeekday = new string[] { "周日", "周一", "周二", "周三", "周四", "周五", "周六" };
                     break;
             }
-            string nowWeek = chinaWeekday[Convert.ToInt32(dt.DayOfWeek.ToString("d"))].ToString();
-            return nowWeek;
+            return chinaWeekday[(int)dt.DayOfWeek];
         }
 
         //截断字符串
@@ -292,8 +287,7 @@ namespace Functions
         //编码转化
         public string htmlspecialchars(string html)
         {
-            string strHtml = "";
-            strHtml = html.Replace("&", "&amp;");
+            string strHtml = html.Replace("&", "&amp;");
             strHtml = strHtml.Replace("<", "&lt;");
             strHtml = strHtml.Replace(">", "&gt;");
             strHtml = strHtml.Replace("\"", "&quot;");
@@ -378,20 +372,16 @@ namespace Functions
         //计算日期相减
         public string DateDiffString(DateTime DateTime1, DateTime DateTime2)
         {
-            string dateDiff = null;
             TimeSpan ts1 = new TimeSpan(DateTime1.Ticks);
             TimeSpan ts2 = new TimeSpan(DateTime2.Ticks);
             TimeSpan ts = ts1.Subtract(ts2).Duration();
-            dateDiff = ts.Days.ToString() + "天" + ts.Hours.ToString() + "小时" + ts.Minutes.ToString() + "分钟" + ts.Seconds.ToString() + "秒";
-            return dateDiff;
+            return ts.Days.ToString() + "天" + ts.Hours.ToString() + "小时" + ts.Minutes.ToString() + "分钟" + ts.Seconds.ToString() + "秒";
         }
 
         //计算日期相差天数
         public int DateDiff(DateTime DateTime1, DateTime DateTime2)
         {
-            int dateDiff = 0;
-            dateDiff = DateTime1.Subtract(DateTime2).Days;
-            return dateDiff;
+            return DateTime1.Subtract(DateTime2).Days;
         }
 
         //比较日期

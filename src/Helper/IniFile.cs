@@ -28,14 +28,14 @@ namespace Helper
         public string IniReadValue(string section, string key)
         {
             StringBuilder temp = new StringBuilder(255);
-            int i = GetPrivateProfileString(section, key, "", temp, 255, Path);
+            GetPrivateProfileString(section, key, "", temp, 255, Path);
             return temp.ToString();
         }
         //读字节
         public byte[] IniReadValues(string section, string key)
         {
             byte[] temp = new byte[255];
-            int i = GetPrivateProfileString(section, key, "", temp, 255, Path);
+            GetPrivateProfileString(section, key, "", temp, 255, Path);
             return temp;
 
 
